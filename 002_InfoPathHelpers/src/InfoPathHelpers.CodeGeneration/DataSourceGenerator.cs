@@ -1,0 +1,11 @@
+using InfoPathHelpers.TemplateExplorer;
+
+namespace InfoPathHelpers.CodeGeneration
+{
+    class DataSourceGenerator
+    {
+        public DataSourceGenerator()
+        {
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace InfoPathHelpers.TemplateExplorer.Definitions.RuleDefinitions
+{
+    public abstract class Action { }
+}

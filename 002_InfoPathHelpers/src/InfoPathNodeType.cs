@@ -1,0 +1,11 @@
+// ReSharper disable CheckNamespace
+namespace InfoPathHelpers
+{
+    public enum InfoPathNodeType
+    {
+        Element,
+        Attribute,
+        Group,
+        ChoiceGroup
+    }
+}
