@@ -4,6 +4,7 @@ using System.Diagnostics;
 using Microsoft.Office.InfoPath;
 using System.Windows.Forms;
 using InfoPathHelpers;
+using InfoPathHelpers.InfoPath;
 using System.Net;
 
 namespace CryptographyExample

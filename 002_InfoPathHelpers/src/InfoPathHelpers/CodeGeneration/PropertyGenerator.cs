@@ -11,6 +11,7 @@ using System.Collections;
 using Microsoft.Office.InfoPath;
 using InfoPathHelpers.CodeGeneration.Core;
 using InfoPathHelpers;
+using InfoPathHelpers.InfoPath;
 using System.Text.RegularExpressions;
 using System.Xml.Schema;
 
