@@ -21,6 +21,20 @@ namespace InfoPathHelpers.Tests
             return FormHost.New(Sample, "Editors").Start(null);
         }
 
+        /// <summary>Opens a copy of the sample template whose manifest is changed by the given edit.</summary>
+        public static XmlFormHostItem OpenSample(Func<string, string> editManifest)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Sample))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            string manifest = Path.Combine(folder, "manifest.xsf");
+            File.WriteAllText(manifest, editManifest(File.ReadAllText(manifest)));
+            return FormHost.New(folder, "Editors").Start(null);
+        }
+
         /// <summary>
         /// Waits in the background, for the given seconds at most, for a window of that title, types the text into it,
         /// if any, and presses Return. Returns the watcher: its exit code is 0 once it has answered a window.

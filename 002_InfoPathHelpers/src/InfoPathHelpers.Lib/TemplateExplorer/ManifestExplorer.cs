@@ -150,7 +150,8 @@ namespace InfoPathHelpers.TemplateExplorer
 			definition.SubmitAllowed = true;
 			definition.Caption = submitNode.GetAttribute("caption", string.Empty);
 			definition.IsMenuItemDisabled = (submitNode.GetAttribute("disableMenuItem", string.Empty) == Yes);
-			definition.AfterSubmitAction = (AfterSubmitActions)System.Enum.Parse(typeof(AfterSubmitActions), submitNode.GetAttribute("onAfterSubmit", string.Empty), true);
+			string onAfterSubmit = submitNode.GetAttribute("onAfterSubmit", string.Empty);
+			definition.AfterSubmitAction = (onAfterSubmit == "close") ? AfterSubmitActions.CloseTheForm : (onAfterSubmit == "openNew") ? AfterSubmitActions.OpenNewForm : AfterSubmitActions.DoNothing;
 			definition.ShowStatusDialog = (submitNode.GetAttribute("showStatusDialog", string.Empty) == Yes);
 
 			XPathNavigator onError = submitNode.SelectSingleNode("xsf:errorMessage", this._NamespaceManager);
@@ -185,7 +186,7 @@ namespace InfoPathHelpers.TemplateExplorer
 			return new ValueDefinition()
 			{
 				Value = node.GetAttribute("value", string.Empty),
-				ValueType = (ValueTypes)System.Enum.Parse(typeof(ValueTypes), node.GetAttribute("valueType", string.Empty), true),
+				ValueType = (node.GetAttribute("valueType", string.Empty) == "expression") ? ValueTypes.Field : ValueTypes.Text,
 			};
 		}
 		#endregion
@@ -228,7 +229,7 @@ namespace InfoPathHelpers.TemplateExplorer
 			definition.Caption = node.GetAttribute("caption", string.Empty);
 			definition.Condition = node.GetAttribute("condition", string.Empty);
 			definition.IsEnabled = (node.GetAttribute("isEnabled", string.Empty) == Yes);
-			definition.AreRemainingRulesRun = (node.SelectSingleNode("xsf:exitRuleSet", this._NamespaceManager) != null);
+			definition.AreRemainingRulesRun = (node.SelectSingleNode("xsf:exitRuleSet", this._NamespaceManager) == null);
 
 			node.MoveToFirstChild();
 			do

@@ -47,7 +47,7 @@ namespace InfoPathHelpers.DataSources
 
         private static bool Initialize(FormContext formContext, XmlFileAdapterDefinition dataSource, LoadingEventArgs e, string failureView)
         {
-            if (dataSource.IsIncludedInTemplate || !dataSource.IsInitialzedOnLoad) {
+            if (!dataSource.IsIncludedInTemplate) {
                 if (File.Exists(dataSource.Path)) {
                     formContext.DataSources[dataSource.Name].QueryConnection.Execute();
                 } else {
