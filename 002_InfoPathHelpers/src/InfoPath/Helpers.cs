@@ -104,7 +104,7 @@ namespace InfoPathHelpers.InfoPath
                 }
                 else
                 {
-                    bool hasChildren = (row.SelectChildren(XPathNodeType.Element).Count > 1);
+                    bool hasChildren = (row.SelectChildren(XPathNodeType.Element).Count > 0);
 
                     // if there are no sub-nodes just insert the row node separately and 
                     // check for empty text. 
