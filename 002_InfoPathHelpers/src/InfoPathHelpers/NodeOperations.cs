@@ -132,7 +132,15 @@ namespace InfoPathHelpers
                 return false;
             }
             
-            var tryParseMethod = typeof(T).GetMethod("TryParse", new Type[] { typeof(string), typeof(T).MakeByRefType() });
+            // a nillable field: empty is null, else the underlying type is parsed
+            var parseType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (parseType != typeof(T) && string.IsNullOrEmpty(node.Value))
+            {
+                result = default(T);
+                return true;
+            }
+
+            var tryParseMethod = parseType.GetMethod("TryParse", new Type[] { typeof(string), parseType.MakeByRefType() });
             if (tryParseMethod == null)
             {
                 throw new System.InvalidOperationException("The supplied type cannot be parsed");
@@ -147,6 +155,28 @@ namespace InfoPathHelpers
             }
             result = parsed;
             return success;
+        }
+
+        public static bool TryGetValue<T>(IDataSourceContext context, string xPath, out T result)
+        {
+            return TryGetValue(context.SelectSingleNode(xPath), out result);
+        }
+
+        public static T GetValue<T>(IDataSourceContext context, string xPath)
+        {
+            T result;
+            TryGetValue(context.SelectSingleNode(xPath), out result);
+            return result;
+        }
+
+        public static XPathNavigator GetNavigator(IDataSourceContext context, string xPath)
+        {
+            return context.SelectSingleNode(xPath);
+        }
+
+        public static void SetValue<T>(IDataSourceContext context, string xPath, T value, bool isNillable)
+        {
+            SetValue(context.SelectSingleNode(xPath), value, isNillable);
         }
 
         public static void SetValue<T>(XPathNavigator node, T value, bool isNillable)

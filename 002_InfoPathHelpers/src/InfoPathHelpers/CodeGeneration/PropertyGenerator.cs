@@ -115,7 +115,6 @@ namespace InfoPathHelpers.CodeGeneration
 
         public static void Generate(FormContext formContext)
         {
-            GenerateOutputFile("", new CodeCompileUnit());
             Generate(formContext, null, PropertyGenerationOptions.None);
         }
 
@@ -132,7 +131,7 @@ namespace InfoPathHelpers.CodeGeneration
             _NodeInfo = FormInfo.GetAllNodeInfo(formContext);
 
             // Create namespace
-            CodeNamespace targetNamespace = new CodeNamespace(_FormContext.GetType().Namespace);
+            CodeNamespace targetNamespace = new CodeNamespace(_FormContext.Namespace);
             _PropertiesNamespace = new CodeNamespace(targetNamespace.Name + ".Properties");
 
             CodeNamespace importsNamespace = new CodeNamespace();
@@ -1302,7 +1301,7 @@ namespace InfoPathHelpers.CodeGeneration
             clearMethod.Parameters.Add(rowSelectionParameter);
             clearMethod.Parameters.Add(tableFieldsParameter);
 
-            CodeTypeReferenceExpression helpersType = new CodeTypeReferenceExpression(typeof(Helpers).Name);
+            CodeTypeReferenceExpression helpersType = new CodeTypeReferenceExpression(typeof(Helpers).FullName);
             CodeMethodReferenceExpression tableHelperClearMethod = new CodeMethodReferenceExpression(helpersType, "ClearRepeatingTable");
             CodeMethodInvokeExpression tableHelperClearMethodInvocation = new CodeMethodInvokeExpression(tableHelperClearMethod, InvokeSelectXPath, rowSelectionArgumentRef, tableFieldsArgumentRef);
 
