@@ -35,17 +35,7 @@ namespace InfoPathHelpers
 
         public static Type GetCLRType(XmlTypeCode xmlType)
         {
-            switch (xmlType)
-            {
-                case XmlTypeCode.Boolean:
-                    return typeof(Boolean);
-                case XmlTypeCode.DateTime:
-                    return typeof(DateTime);
-                case XmlTypeCode.Integer:
-                    return typeof(int);
-                default:
-                    return typeof(string);
-            }
+            return PropertyGenerator.GetCLRType(xmlType);
         }
 
         /// <summary>

@@ -328,7 +328,7 @@ namespace InfoPathHelpers
             }
         }
 
-        private static Type GetCLRType(XmlTypeCode xmlType)
+        internal static Type GetCLRType(XmlTypeCode xmlType)
         {
             switch (xmlType)
             {
