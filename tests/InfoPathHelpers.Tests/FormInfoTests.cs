@@ -32,7 +32,7 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("my:Address", nodes.Find(x => x.Name == "my:City").ParentName);
             Assert.True(order.IsRepeating);
             Assert.Equal(InfoPathNodeType.Group, order.InfoPathType);
-            Assert.Equal("<my:Order><my:Product></my:Product></my:Order>", order.DefaultElementXml);
+            Assert.Equal("<my:Order><my:Product></my:Product><my:Count></my:Count><my:Gift></my:Gift><my:Part><my:PartName></my:PartName></my:Part></my:Order>", order.DefaultElementXml);
             Assert.True(tag.IsRepeating);
             Assert.Equal(InfoPathNodeType.Element, tag.InfoPathType);
             Assert.Equal("/my:myFields/my:Tags/my:Tag", tag.XPath);
@@ -45,7 +45,7 @@ namespace InfoPathHelpers.Tests
 
             List<NodeInfo> nodes = FormInfo.GetAllNodeInfo(context, "Order");
 
-            Assert.Equal(new[] { "my:Product" }, nodes.ConvertAll(x => x.Name));
+            Assert.Equal(new[] { "my:Product", "my:Count", "my:Gift", "my:Part" }, nodes.ConvertAll(x => x.Name));
             Assert.Equal("/my:myFields/my:Orders/my:Order/my:Product", FormInfo.GetFullXPath(context.SelectSingleNode("//my:Order[1]/my:Product")));
             Assert.Equal("/my:myFields/my:Title/@my:Lang", FormInfo.GetFullXPath(context.SelectSingleNode("//my:Title/@my:Lang")));
         }
