@@ -92,6 +92,7 @@ namespace InfoPathHelpers.Tests
             int number;
             Colours colours;
             DateTime date;
+            bool flag;
 
             name.SetValue("12");
             Assert.True(NodeOperations.TryGetValue(name, out text) && text == "12");
@@ -103,6 +104,10 @@ namespace InfoPathHelpers.Tests
             Assert.False(NodeOperations.TryGetValue(name, out colours));
             Assert.False(NodeOperations.TryGetValue(name, out number));
             Assert.Throws<InvalidOperationException>(() => { object value; NodeOperations.TryGetValue(name, out value); });
+            name.SetValue("false");
+            Assert.True(NodeOperations.TryGetValue(name, out flag) && !flag);
+            name.SetValue("yes");
+            Assert.False(NodeOperations.TryGetValue(name, out flag));
 
             name.SetValue("Blue");
             Assert.True(InfoPathNodeOperations.TryGetValue(name, out colours) && colours == Colours.Blue);
@@ -116,12 +121,20 @@ namespace InfoPathHelpers.Tests
         public void SetValueByType()
         {
             XPathNavigator age = Field("Age");
+            bool flag;
+            DateTime? date;
 
             NodeOperations.SetValue(age, true, true);
             Assert.Equal("1", age.Value);
+            Assert.True(NodeOperations.TryGetValue(age, out flag) && flag);
             Assert.Equal(string.Empty, age.GetAttribute("nil", Xsi));
             NodeOperations.SetValue(age, false, true);
             Assert.Equal("0", age.Value);
+            NodeOperations.SetValue<bool?>(Field("Urgent"), true, false);
+            Assert.Equal("1", Field("Urgent").Value);
+            NodeOperations.SetValue<DateTime?>(Field("Due"), new DateTime(2025, 4, 2, 14, 15, 0), true);
+            Assert.Equal("2025-04-02T14:15:00", Field("Due").Value);
+            Assert.True(NodeOperations.TryGetValue(Field("Due"), out date) && date == new DateTime(2025, 4, 2, 14, 15, 0));
             NodeOperations.SetValue(age, new DateTime(2026, 1, 2, 3, 4, 5), true);
             Assert.Equal("2026-01-02T03:04:05", age.Value);
             NodeOperations.SetValue(age, Colours.Blue, true);

@@ -140,6 +140,15 @@ namespace InfoPathHelpers
                 return true;
             }
 
+            // an xsd:boolean stands in a form as 1, 0, true or false
+            if (parseType == typeof(bool))
+            {
+                string text = node.Value.Trim();
+                bool isTrue = text == "1" || text == "true";
+                result = (T)(object)isTrue;
+                return isTrue || text == "0" || text == "false";
+            }
+
             var tryParseMethod = parseType.GetMethod("TryParse", new Type[] { typeof(string), parseType.MakeByRefType() });
             if (tryParseMethod == null)
             {
@@ -195,13 +204,13 @@ namespace InfoPathHelpers
 
             RemoveNilAttribute(node);
 
-            if (t == typeof(bool))
+            if (t == typeof(bool) || t == typeof(bool?))
             {
                 node.SetValue((bool)box ? "1" : "0");
                 return;
             }
 
-            if (t == typeof(DateTime))
+            if (t == typeof(DateTime) || t == typeof(DateTime?))
             {
                 node.SetValue(((DateTime)box).ToString("s", System.Globalization.CultureInfo.CurrentCulture));
                 return;
