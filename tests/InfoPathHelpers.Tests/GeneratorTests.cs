@@ -2,11 +2,14 @@ using System;
 using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Xml.XPath;
 using InfoPathHelpers.CodeGeneration;
 using Microsoft.CSharp;
 using Microsoft.Office.InfoPath;
 using Xunit;
+using Generator = InfoPathHelpers.CodeGeneration.PropertyGenerator;
 
 namespace SampleForm
 {
@@ -52,6 +55,12 @@ namespace InfoPathHelpers.Tests
             return results.CompiledAssembly.GetType("SampleForm.FormCode");
         }
 
+        /// <summary>Compiles the generated properties with the form code and starts the sample form with them.</summary>
+        private static XmlFormHostItem StartGenerated(Action<XmlFormHostItem> generator)
+        {
+            return FormHost.New(Forms.Sample, "Editors").Start(Compile(Path.Combine(Generate(generator), "FormCode.Properties.cs")));
+        }
+
         private static object Get(object target, string name, params object[] index)
         {
             return target.GetType().GetProperty(name, index.Length == 0 ? Type.EmptyTypes : new[] { typeof(int) }).GetValue(target, index);
@@ -73,9 +82,8 @@ namespace InfoPathHelpers.Tests
         [Fact]
         public void PropertyGeneratorWritesWorkingProperties()
         {
-            string project = Generate(sample => InfoPathHelpers.CodeGeneration.PropertyGenerator.Generate(new FormContext(sample)));
-            Type formCode = Compile(Path.Combine(project, "FormCode.Properties.cs"));
-            XmlFormHostItem form = FormHost.New(Forms.Sample, "Editors").Start(formCode);
+            XmlFormHostItem form = StartGenerated(sample => Generator.Generate(new FormContext(sample)));
+            Type formCode = form.GetType();
             var context = new FormContext(form);
 
             formCode.GetProperty("Name").SetValue(form, "Ann");
@@ -99,14 +107,60 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("red", Get(tag, "Item", 2));
             Assert.Equal(2, Get(orders, "Count"));
             Assert.Equal("Tea", context.SelectSingleNode("//my:Order[2]/my:Product").Value);
+
+            formCode.GetProperty("Urgent").SetValue(form, true);
+            formCode.GetProperty("Due").SetValue(form, new DateTime(2025, 4, 2, 14, 15, 0));
+            Assert.Equal("1", context.SelectSingleNode("//my:Urgent").Value);
+            Assert.Equal("2025-04-02T14:15:00", context.SelectSingleNode("//my:Due").Value);
+            Assert.Equal(true, formCode.GetProperty("Urgent").GetValue(form));
+            Assert.Equal(new DateTime(2025, 4, 2, 14, 15, 0), formCode.GetProperty("Due").GetValue(form));
+            Assert.False((bool)formCode.GetProperty("LastAccessFailed").GetValue(null));
+        }
+
+        [Fact]
+        public void GeneratedRepeatingGroupsFindAddAndInsertRows()
+        {
+            XmlFormHostItem form = StartGenerated(sample => Generator.Generate(new FormContext(sample)));
+            Type formCode = form.GetType();
+            var context = new FormContext(form);
+            context.SelectSingleNode("//my:Orders").AppendChild("<my:Order><my:Product>Tea</my:Product><my:Count>5</my:Count></my:Order><my:Order><my:Product>Sugar</my:Product><my:Count>4</my:Count></my:Order>");
+            dynamic orders = ((dynamic)form).Orders.Order;
+            Func<string, dynamic> newContainer = name => Activator.CreateInstance(formCode.Assembly.GetType("SampleForm.Properties." + name));
+
+            Assert.Equal(3, orders.Find("my:Product='Sugar'").Index);
+            Assert.Equal(new[] { 2, 3 }, ((IEnumerable<dynamic>)orders.FindAll("my:Count > 3")).Select(x => (int)x.Index));
+
+            dynamic bread = newContainer("OrderContainer");
+            bread.Product = "Bread";
+            bread.Count = 2;
+            dynamic lid = newContainer("PartContainer");
+            lid.PartName = "Lid";
+            bread.Part.Add(lid);
+            orders.Add(bread);
+            dynamic milk = newContainer("OrderContainer");
+            milk.Product = "Milk";
+            orders.Insert(1, milk);
+
+            Assert.Equal("Milk||Tea|Sugar|Bread", string.Join("|", context.Select("//my:Order/my:Product").Cast<XPathNavigator>().Select(x => x.Value)));
+            Assert.Equal("2", context.SelectSingleNode("//my:Order[5]/my:Count").Value);
+            Assert.Equal("Lid", context.SelectSingleNode("//my:Order[5]/my:Part/my:PartName").Value);
+            Assert.Equal(1, context.Select("//my:Order[1]/my:Part").Count);
+        }
+
+        [Fact]
+        public void EveryPropertyGenerationOptionCompiles()
+        {
+            foreach (Generator.PropertyGenerationOptions option in Enum.GetValues(typeof(Generator.PropertyGenerationOptions)))
+            {
+                Compile(Path.Combine(Generate(sample => Generator.Generate(new FormContext(sample), null, option)), "FormCode.Properties.cs"));
+            }
         }
 
         [Fact]
         public void OlderPropertyGeneratorWritesWorkingProperties()
         {
-            string project = Generate(sample => InfoPathHelpers.PropertyGenerator.Build(sample, new Dictionary<string, Type>()));
-            Type formCode = Compile(Path.Combine(project, "FormCode.Properties.cs"));
-            XmlFormHostItem form = FormHost.New(Forms.Sample, "Editors").Start(formCode);
+            XmlFormHostItem form = StartGenerated(sample => InfoPathHelpers.PropertyGenerator.Build(sample, new Dictionary<string, Type>()));
+            Type formCode = form.GetType();
             var context = new FormContext(form);
 
             formCode.GetProperty("Name").SetValue(form, "Ann");
@@ -120,6 +174,10 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("en", context.SelectSingleNode("//my:Title/@my:Lang").Value);
             Assert.Equal(2, Get(tags, "Count"));
             Assert.Equal("blue", Get(tags, "Item", 2));
+
+            formCode.GetProperty("Urgent").SetValue(form, true);
+            Assert.Equal("1", context.SelectSingleNode("//my:Urgent").Value);
+            Assert.Equal(true, formCode.GetProperty("Urgent").GetValue(form));
         }
     }
 }

@@ -166,8 +166,9 @@ namespace InfoPathHelpers.CodeGeneration
 
             var children = _NodeInfo.FindAll(x => x.ParentName == Root.Name);
 
-            // Add container classes
-            if ((_PropertyGenerationOptions & PropertyGenerationOptions.ExcludeGroups) != PropertyGenerationOptions.ExcludeGroups)
+            // Add container classes (the collections derive from ContainerBase too)
+            if ((_PropertyGenerationOptions & PropertyGenerationOptions.ExcludeGroups) != PropertyGenerationOptions.ExcludeGroups
+                || (_PropertyGenerationOptions & PropertyGenerationOptions.ExcludeAllRepeatingElements) != PropertyGenerationOptions.ExcludeAllRepeatingElements)
             {
                 _PropertiesNamespace.Types.Add(CreateContainerBaseClass());
             }
@@ -1547,7 +1548,7 @@ namespace InfoPathHelpers.CodeGeneration
             CodeVariableDeclarationStatement xpathExpression = new CodeVariableDeclarationStatement(StringTypeReference, "Expression", precedingSiblingXPath);
             CodeVariableReferenceExpression xpathExpressionRef = new CodeVariableReferenceExpression(xpathExpression.Name);
 
-            CodeMethodInvokeExpression evaluatedPrecedingSiblingXPath = new CodeMethodInvokeExpression(FormContextFieldReference, "Evaluate", xpathExpressionRef);
+            CodeMethodInvokeExpression evaluatedPrecedingSiblingXPath = new CodeMethodInvokeExpression(nodeVariableRef, "Evaluate", xpathExpressionRef, nodeVariableRef);
             CodeCastExpression castDoubleToInt = new CodeCastExpression(typeof(double), evaluatedPrecedingSiblingXPath);
             CodeCastExpression castIntFromDouble = new CodeCastExpression(typeof(int), castDoubleToInt);
             CodeVariableDeclarationStatement positionVariable = new CodeVariableDeclarationStatement(IntegerTypeReference, "Position", castIntFromDouble);
@@ -1878,7 +1879,9 @@ namespace InfoPathHelpers.CodeGeneration
             
             CodePropertyReferenceExpression fieldTypeProperty = new CodePropertyReferenceExpression(fieldVariableRef, "FieldType");
             CodePropertyReferenceExpression baseTypeProperty = new CodePropertyReferenceExpression(fieldTypeProperty, "BaseType");
-            CodeBinaryOperatorExpression isContainerBaseCheck = new CodeBinaryOperatorExpression(baseTypeProperty, CodeBinaryOperatorType.IdentityEquality, new CodeTypeOfExpression("ContainerBase"));
+            // A child container that was never set is left as the new element was inserted
+            CodeBinaryOperatorExpression fieldValueIsSet = new CodeBinaryOperatorExpression(fieldValueVariableRef, CodeBinaryOperatorType.IdentityInequality, new CodePrimitiveExpression(null));
+            CodeBinaryOperatorExpression isContainerBaseCheck = new CodeBinaryOperatorExpression(fieldValueIsSet, CodeBinaryOperatorType.BooleanAnd, new CodeBinaryOperatorExpression(baseTypeProperty, CodeBinaryOperatorType.IdentityEquality, new CodeTypeOfExpression("ContainerBase")));
             CodeConditionStatement isContainerBase = new CodeConditionStatement(isContainerBaseCheck);
             isContainerBase.TrueStatements.Add(fieldXPathName);
             isContainerBase.TrueStatements.Add(xpathFieldVariable);
