@@ -88,6 +88,23 @@ namespace InfoPathHelpers.Tests
         }
 
         [Fact]
+        public void ChildNodesOfALastChildGroupStayWithinItAndLeaveTheNavigator()
+        {
+            Field("Orders/my:Order/my:Product").SetValue("Tea");
+            Field("Tags/my:Tag").SetValue("red");
+            XPathNavigator order = Field("Orders/my:Order");
+            string xml = Root.OuterXml;
+
+            InfoPathCryptography.EncryptChildNodes(order, "key");
+
+            Assert.True(order.IsSamePosition(Field("Orders/my:Order")));
+            Assert.NotEqual("Tea", Field("Orders/my:Order/my:Product").Value);
+            Assert.Equal("red", Field("Tags/my:Tag").Value);
+            InfoPathCryptography.DecryptChildNodes(order, "key");
+            Assert.Equal(xml, Root.OuterXml);
+        }
+
+        [Fact]
         public void DocumentPlainAndSchemaAware()
         {
             InfoPathCryptography.EncryptDocument(_Form, "key", true);

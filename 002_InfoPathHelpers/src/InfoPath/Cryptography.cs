@@ -612,8 +612,9 @@ namespace InfoPathHelpers.InfoPath
                 return;
             }
 
-            XPathNavigator nextNode = rootNode.CreateNavigator();
-            nextNode.MoveToNext();
+            // The walk ends at the first node after the root node's descendants, and moves a copy
+            XPathNavigator nextNode = rootNode.SelectSingleNode("following::node()");
+            rootNode = rootNode.Clone();
 
             while (rootNode.MoveToFollowing(XPathNodeType.Element, nextNode))
             {
