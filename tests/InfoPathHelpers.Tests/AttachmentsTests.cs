@@ -73,15 +73,19 @@ namespace InfoPathHelpers.Tests
         [Fact]
         public void LimitsStopBeforeAdding()
         {
-            var control = new AttachmentsControl(_Context, "/my:myFields/my:Attachments") { InitialDirectory = _Folder, ValidateBeforeAdding = true };
+            var control = new AttachmentsControl(_Context, "/my:myFields/my:Attachments") { InitialDirectory = _Folder, ValidateBeforeAdding = true, MaxNumberOfAttachments = 3 };
             NewFile("large.bin", 1200000);
             NewFile("half.bin", 600000);
+            NewFile("tiny.bin", 42);
 
             var dialog = Forms.Answer("Open", "large.bin");
             var tooLarge = Forms.Answer("File Too Large");
             control.AddHandler(this, null);
             Assert.True(Forms.Answered(dialog) && Forms.Answered(tooLarge));
 
+            dialog = Forms.Answer("Open", "tiny.bin");
+            control.AddHandler(this, null);
+            Assert.True(Forms.Answered(dialog));
             AddRow("/tmp/a.bin", "", "1", false);
             dialog = Forms.Answer("Open", "half.bin");
             var total = Forms.Answer("Maximum Reached");
@@ -93,7 +97,7 @@ namespace InfoPathHelpers.Tests
             control.AddHandler(this, null);
             Assert.True(Forms.Answered(count));
 
-            Assert.Equal(2, Files.Count);
+            Assert.Equal(3, Files.Count);
         }
 
         [Fact]

@@ -65,6 +65,7 @@ namespace InfoPathHelpers.Tests
             Assert.False(Validation.IsEmail(Change("ann@")));
             Assert.False(Validation.IsEmail(Change("")));
             Assert.Equal(new[] { "Invalid email address entered.", "Cannot be blank." }, new[] { _Form.Errors[0].Message, _Form.Errors[1].Message });
+            Assert.False(Validation.IsEmail(Change("see joanna@example.com or ask")));
         }
 
         [Fact]

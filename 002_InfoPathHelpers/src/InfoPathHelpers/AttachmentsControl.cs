@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 using System.Xml.XPath;
@@ -243,7 +244,7 @@ namespace InfoPathHelpers
 
                     writer.WriteElementString(Prefix, "FileName", Namespace, fileInfo.Name);
                     writer.WriteElementString(Prefix, "FileFullName", Namespace, fileInfo.FullName);
-                    writer.WriteElementString(Prefix, "FileSize", Namespace, (fileInfo.Length / 1000000.00).ToString());
+                    writer.WriteElementString(Prefix, "FileSize", Namespace, (fileInfo.Length / 1000000.00).ToString("F6", CultureInfo.InvariantCulture));
                     writer.WriteElementString(Prefix, "FileLastModified", Namespace, fileInfo.LastWriteTimeUtc.ToString("s"));
                     writer.WriteElementString(Prefix, "FileData", Namespace, AttachmentEncoder.EncodeAttachment(fileInfo));
                     writer.WriteElementString(Prefix, "FileIsSelected", Namespace, "false");
@@ -331,20 +332,20 @@ namespace InfoPathHelpers
             /// <summary>
             /// /my:File/my:FileSize
             /// </summary>
-            public int Size
+            public double Size
             {
                 get
                 {
                     if (_AttachmentNode  == null)
                         throw new InvalidOperationException("Attachment no longer exists");
 
-                    return Int32.Parse(_AttachmentNode.SelectSingleNode("my:FileSize", _NamespaceManager).Value);
+                    return Double.Parse(_AttachmentNode.SelectSingleNode("my:FileSize", _NamespaceManager).Value, CultureInfo.InvariantCulture);
                 }
                 set
                 {
                     if (_AttachmentNode == null)
                         throw new InvalidOperationException("Attachment no longer exists");
-                    _AttachmentNode.SelectSingleNode("my:FileSize", _NamespaceManager).SetValue(value.ToString());
+                    _AttachmentNode.SelectSingleNode("my:FileSize", _NamespaceManager).SetValue(value.ToString("F6", CultureInfo.InvariantCulture));
                 }
             }
 

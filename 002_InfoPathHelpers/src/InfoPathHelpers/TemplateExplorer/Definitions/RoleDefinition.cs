@@ -21,7 +21,7 @@ namespace InfoPathHelpers.TemplateExplorer.Definitions
         public string Select { get; set; }
     }
 
-    class RoleGroupDefinition : RoleMembershipDefinition
+    public class RoleGroupDefinition : RoleMembershipDefinition
     {
         public string Name { get; set; }
     }
