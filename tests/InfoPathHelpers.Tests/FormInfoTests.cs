@@ -48,6 +48,10 @@ namespace InfoPathHelpers.Tests
             Assert.Equal(new[] { "my:Product", "my:Count", "my:Gift", "my:Part" }, nodes.ConvertAll(x => x.Name));
             Assert.Equal("/my:myFields/my:Orders/my:Order/my:Product", FormInfo.GetFullXPath(context.SelectSingleNode("//my:Order[1]/my:Product")));
             Assert.Equal("/my:myFields/my:Title/@my:Lang", FormInfo.GetFullXPath(context.SelectSingleNode("//my:Title/@my:Lang")));
+
+            context.SelectSingleNode("//my:Orders").AppendChild("<my:Order><my:Part><my:PartName>A</my:PartName></my:Part><my:Part><my:PartName>B</my:PartName></my:Part></my:Order>");
+            Assert.Equal("/my:myFields/my:Orders/my:Order[1]/my:Product", FormInfo.GetFullXPath(context.SelectSingleNode("//my:Order[1]/my:Product")));
+            Assert.Equal("/my:myFields/my:Orders/my:Order[2]/my:Part[2]/my:PartName", FormInfo.GetFullXPath(context.SelectSingleNode("//my:PartName[.='B']")));
         }
     }
 }

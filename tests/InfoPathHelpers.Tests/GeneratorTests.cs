@@ -123,12 +123,15 @@ namespace InfoPathHelpers.Tests
             XmlFormHostItem form = StartGenerated(sample => Generator.Generate(new FormContext(sample)));
             Type formCode = form.GetType();
             var context = new FormContext(form);
-            context.SelectSingleNode("//my:Orders").AppendChild("<my:Order><my:Product>Tea</my:Product><my:Count>5</my:Count></my:Order><my:Order><my:Product>Sugar</my:Product><my:Count>4</my:Count></my:Order>");
+            context.SelectSingleNode("//my:Orders").AppendChild("<my:Order><my:Product>Tea</my:Product><my:Count>5</my:Count><my:Part><my:PartName>T-1</my:PartName></my:Part><my:Part><my:PartName>T-2</my:PartName></my:Part></my:Order>"
+                + "<my:Order><my:Product>Sugar</my:Product><my:Count>4</my:Count><my:Part><my:PartName>S-1</my:PartName></my:Part><my:Part><my:PartName>S-2</my:PartName></my:Part></my:Order>");
             dynamic orders = ((dynamic)form).Orders.Order;
             Func<string, dynamic> newContainer = name => Activator.CreateInstance(formCode.Assembly.GetType("SampleForm.Properties." + name));
 
             Assert.Equal(3, orders.Find("my:Product='Sugar'").Index);
             Assert.Equal(new[] { 2, 3 }, ((IEnumerable<dynamic>)orders.FindAll("my:Count > 3")).Select(x => (int)x.Index));
+            Assert.Equal(2, orders[3].Part.Find("my:PartName='S-2'").Index);
+            Assert.Equal(new[] { 1, 2 }, ((IEnumerable<dynamic>)orders[2].Part.FindAll("my:PartName != ''")).Select(x => (int)x.Index));
 
             dynamic bread = newContainer("OrderContainer");
             bread.Product = "Bread";

@@ -39,7 +39,7 @@ namespace InfoPathHelpers
         }
 
         /// <summary>
-        /// The path of the node from the root, without indexes.
+        /// The path of the node from the root, with an element's position where it has same-named siblings.
         /// </summary>
         public static string GetFullXPath(XPathNavigator node)
         {
@@ -52,7 +52,10 @@ namespace InfoPathHelpers
             }
             while (current.NodeType == XPathNodeType.Element)
             {
-                xPath = "/" + current.Name + xPath;
+                string sameName = string.Format("[local-name()='{0}' and namespace-uri()='{1}']", current.LocalName, current.NamespaceURI);
+                double preceding = (double)current.Evaluate("count(preceding-sibling::*" + sameName + ")");
+                bool hasSiblings = preceding > 0 || (double)current.Evaluate("count(following-sibling::*" + sameName + ")") > 0;
+                xPath = "/" + current.Name + (hasSiblings ? "[" + (preceding + 1) + "]" : string.Empty) + xPath;
                 current.MoveToParent();
             }
             return xPath;

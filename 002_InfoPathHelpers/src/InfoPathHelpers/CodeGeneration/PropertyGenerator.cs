@@ -1667,8 +1667,10 @@ namespace InfoPathHelpers.CodeGeneration
             CodePropertyReferenceExpression currentResultRef = new  CodePropertyReferenceExpression (nodeVariableRef, "Current");
             CodeMethodInvokeExpression findInvoke = new CodeMethodInvokeExpression(null, "Find", currentResultRef);
             CodeMethodInvokeExpression addResult = new CodeMethodInvokeExpression(resultListRef, "Add", findInvoke);
+            CodeMethodInvokeExpression getFullXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(FormInfo)), "GetFullXPath", currentResultRef);
+            CodeMethodInvokeExpression isOfThisCollection = new CodeMethodInvokeExpression(getFullXPath, "Contains", XPathFieldReference);
             CodeIterationStatement nextResultIteration = new CodeIterationStatement(new CodeSnippetStatement(), nextResult, new CodeSnippetStatement() );
-            nextResultIteration.Statements.Add(addResult);
+            nextResultIteration.Statements.Add(new CodeConditionStatement(isOfThisCollection, new CodeExpressionStatement(addResult)));
             
             CodeMethodReturnStatement returnResults = new CodeMethodReturnStatement(resultListRef);
 
