@@ -69,6 +69,7 @@ namespace InfoPathHelpers.Tests
 
             Assert.False(host.Submit());
             Assert.True(Forms.Answered(watcher));
+            Assert.Equal("Ann O'Neil", Field(host.Form, "Name").Value);
         }
 
         [Fact]
@@ -80,6 +81,12 @@ namespace InfoPathHelpers.Tests
 
             Assert.False(host.Submit());
             Assert.False(Forms.Answered(watcher));
+            Assert.Equal("Pays <monthly> & on time", Field(host.Form, "Notes").Value);
+
+            // Submitted again, the form is encrypted once: the authorised user reads it as entered
+            Assert.True(host.Submit());
+            string sent = ((EmailSubmitConnection)host.Form.DataConnections["Email Submit"]).SentAttachment;
+            Assert.Equal("Ann O'Neil", Field(FormHost.Open(Forms.Cryptography, sent, "AuthorisedUsers").Start(typeof(FormCode)), "Name").Value);
         }
     }
 }

@@ -94,6 +94,9 @@ namespace CryptographyExample
             }
             catch(Exception ex)
             {
+                // The form stays open: decrypt it again, so that it is edited, and submitted again, as entered
+                Cryptography.DecryptDocument(this, "key", true);
+
                 if (!((ex is WebException) && ex.Message.Contains("The form was not submitted because the action was canceled.")))
                 {
                     MessageBox.Show("The form could not be submitted due to the following error:\r\n\r\n" + ex.Message, "Submission Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
