@@ -141,7 +141,7 @@ namespace InfoPathHelpers
 
             var isBlankEntry = string.IsNullOrEmpty(requestedValue);
             var meetsEmail = !isBlankEntry && Regex.IsMatch(requestedValue,
-                                                            @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$");
+                                                            @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$");
 
             if (!isBlankEntry && !meetsEmail)
             {

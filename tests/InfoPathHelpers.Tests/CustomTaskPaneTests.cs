@@ -96,6 +96,7 @@ namespace InfoPathHelpers.Tests
 
             CustomTaskPane.GetDefaultTaskPaneFile(page);
             CustomTaskPane.GetDefaultHelpFile(help);
+            File.WriteAllBytes(folder + "\\Help.xml", new byte[help.Length + 10]);
             CustomTaskPane.SaveDefaultHelpFile(folder);
             CustomTaskPane.SaveDefaultTaskPaneFile(folder);
 

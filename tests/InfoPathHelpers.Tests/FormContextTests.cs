@@ -1,3 +1,4 @@
+using Microsoft.Office.InfoPath;
 using Xunit;
 
 namespace InfoPathHelpers.Tests
@@ -8,6 +9,8 @@ namespace InfoPathHelpers.Tests
         public void SelectsAndEvaluatesWithTheFormsPrefixes()
         {
             var context = new FormContext(Forms.OpenSample());
+            // A second form's context, with another my: namespace, leaves this one reading its own form
+            new FormContext(FormHost.New(Forms.Cryptography, "Senders").Start(null));
             context.SelectSingleNode("/my:myFields/my:Name").SetValue("Ann");
 
             Assert.Equal("Ann", context.SelectSingleNode("/my:myFields/my:Name").Value);

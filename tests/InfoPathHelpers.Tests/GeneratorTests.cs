@@ -139,6 +139,7 @@ namespace InfoPathHelpers.Tests
             dynamic lid = newContainer("PartContainer");
             lid.PartName = "Lid";
             bread.Part.Add(lid);
+            Assert.Equal(1, bread.Part.IndexOf(lid));
             orders.Add(bread);
             dynamic milk = newContainer("OrderContainer");
             milk.Product = "Milk";
@@ -148,6 +149,13 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("2", context.SelectSingleNode("//my:Order[5]/my:Count").Value);
             Assert.Equal("Lid", context.SelectSingleNode("//my:Order[5]/my:Part/my:PartName").Value);
             Assert.Equal(1, context.Select("//my:Order[1]/my:Part").Count);
+
+            // The first Part of an Order that has none of the fields before it
+            context.SelectSingleNode("//my:Orders").AppendChild("<my:Order/>");
+            dynamic bolt = newContainer("PartContainer");
+            bolt.PartName = "Bolt";
+            orders[6].Part.Add(bolt);
+            Assert.Equal("Bolt", context.SelectSingleNode("//my:Order[6]/my:Part/my:PartName").Value);
         }
 
         [Fact]
@@ -177,6 +185,10 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("en", context.SelectSingleNode("//my:Title/@my:Lang").Value);
             Assert.Equal(2, Get(tags, "Count"));
             Assert.Equal("blue", Get(tags, "Item", 2));
+
+            context.SelectSingleNode("//my:Tag").DeleteRange(context.SelectSingleNode("//my:Tag[last()]"));
+            tags.GetType().GetProperty("Item").SetValue(tags, "green", new object[] { 1 });
+            Assert.Equal("green", context.SelectSingleNode("//my:Tags/my:Tag").Value);
 
             formCode.GetProperty("Urgent").SetValue(form, true);
             Assert.Equal("1", context.SelectSingleNode("//my:Urgent").Value);

@@ -30,6 +30,10 @@ namespace InfoPathHelpers.Tests
             Assert.Equal("Sample", email.Subject.Value);
             Assert.Equal("Attached.", email.Intro);
             Assert.Equal("Sample.xml", email.AttachmentFileName.Value);
+
+            var noIntro = new ManifestExplorer(new FormContext(Forms.OpenSample(x => x.Replace("<xsf:intro value=\"Attached.\"></xsf:intro>", ""))));
+            Assert.Null(Assert.Single(noIntro.GetEmailAdapters()).Intro);
+            Assert.Equal("Email Submit", noIntro.GetSubmitDefinition().EmailAdapter.Name);
         }
 
         [Fact]

@@ -61,6 +61,7 @@ namespace InfoPathHelpers.Tests
         public void IsEmailAndBlanks()
         {
             Assert.True(Validation.IsEmail(Change("ann@example.com")));
+            Assert.True(Validation.IsEmail(Change("ann@example.museum")));
             Assert.True(Validation.IsEmail(Change(""), true, false));
             Assert.False(Validation.IsEmail(Change("ann@")));
             Assert.False(Validation.IsEmail(Change("")));

@@ -261,7 +261,7 @@ namespace InfoPathHelpers
             String[] resourceComponents = resourceName.Split('.');
             FileInfo outputFile = new FileInfo(String.Format("{0}\\{1}.{2}",folderPath, resourceComponents[resourceComponents.Length - 2], resourceComponents[resourceComponents.Length - 1]));
 
-            using (Stream outputStream = outputFile.OpenWrite())
+            using (Stream outputStream = outputFile.Create())
             {
                 CopyResourceFile(resourceName, outputStream);
             }

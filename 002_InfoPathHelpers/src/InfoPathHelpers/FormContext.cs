@@ -5,7 +5,7 @@ namespace InfoPathHelpers
 {
     public sealed class FormContext : IDataSourceContext
     {
-        private static XmlFormHostItem _Form;
+        private XmlFormHostItem _Form;
         private FixedPositionNavigator _Root;
         private string _Name;
        

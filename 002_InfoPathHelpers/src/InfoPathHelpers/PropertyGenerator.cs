@@ -241,7 +241,14 @@ namespace InfoPathHelpers
                 findField
             });
 
+            // With no field in the form yet, the first one is appended to its parent
+            CodeConditionStatement insertFirstField = new CodeConditionStatement(new CodeBinaryOperatorExpression(declareNodeReference, CodeBinaryOperatorType.IdentityEquality, new CodePrimitiveExpression(null)),
+                new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeMethodInvokeExpression(rootGetExpr, "SelectSingleNode", new CodePrimitiveExpression(node.XPath.Remove(node.XPath.LastIndexOf('/'))), namespaceManagerRef),
+                    "AppendChild", new CodePrimitiveExpression(node.DefaultElementXml))),
+                findLastFieldStatement);
+
             nodeIsSet.FalseStatements.Add(findLastFieldStatement);
+            nodeIsSet.FalseStatements.Add(insertFirstField);
             nodeIsSet.FalseStatements.Add(insertSiblings);
 
             property.SetStatements.Add(declareNode);

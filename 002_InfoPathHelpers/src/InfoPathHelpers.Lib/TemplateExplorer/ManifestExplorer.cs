@@ -79,7 +79,8 @@ namespace InfoPathHelpers.TemplateExplorer
 				definition.Subject = this.ParseValueDefinition(subject);
 
 			XPathNavigator intro = node.SelectSingleNode("xsf:intro", this._NamespaceManager);
-			definition.Intro = intro.GetAttribute("value", string.Empty);
+			if (intro != null)
+				definition.Intro = intro.GetAttribute("value", string.Empty);
 
 			XPathNavigator attachment = node.SelectSingleNode("xsf:attachmentFileName", this._NamespaceManager);
 			if (attachment != null)

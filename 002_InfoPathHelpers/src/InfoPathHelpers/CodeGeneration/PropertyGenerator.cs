@@ -892,7 +892,9 @@ namespace InfoPathHelpers.CodeGeneration
             CodeMethodInvokeExpression isNullOrEmptyCheck = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "IsNullOrEmpty", new CodeExpression[] { previousSibling });
             CodeBinaryOperatorExpression noPreviousSiblingCheck = new CodeBinaryOperatorExpression(isNullOrEmptyCheck, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(false));
 
-            CodeConditionStatement findSiblingInNavigatorStatement = new CodeConditionStatement(noPreviousSiblingCheck, new CodeStatement[] { forLoopStatement }, new CodeStatement[] { parentNodeVariable, insertFirstChildCheck });
+            // The walk stops at the first sibling: when no earlier sibling is in the form, the element goes first
+            forLoopStatement.TestExpression = noPreviousSiblingCheck;
+            CodeConditionStatement findSiblingInNavigatorStatement = new CodeConditionStatement(noPreviousSiblingCheck, new CodeStatement[] { forLoopStatement, parentNodeVariable, insertFirstChildCheck }, new CodeStatement[] { parentNodeVariable, insertFirstChildCheck });
 
             insertFirstElementMethod.Statements.Add(parentXpathVariable);
             insertFirstElementMethod.Statements.Add(parentNameVariable);
@@ -1159,8 +1161,11 @@ namespace InfoPathHelpers.CodeGeneration
             CodeMethodReturnStatement returnIndexFallBack = new CodeMethodReturnStatement(new CodePrimitiveExpression(-1));
 
             CodeMethodInvokeExpression internalListIndexOfInvocation = new CodeMethodInvokeExpression(InternalListFieldReference, "IndexOf", itemArgumentRef);
+            CodeConditionStatement ifIsNewStatement = CreateIfIsNewStatement(new CodeBinaryOperatorExpression(internalListIndexOfInvocation, CodeBinaryOperatorType.Add, new CodePrimitiveExpression(1)), false);
+            // One-based, as in the form; an item that the new list doesn't hold is looked for below, and gives -1
+            ifIsNewStatement.Condition = new CodeBinaryOperatorExpression(ifIsNewStatement.Condition, CodeBinaryOperatorType.BooleanAnd, new CodeMethodInvokeExpression(InternalListFieldReference, "Contains", itemArgumentRef));
 
-            indexOfMethod.Statements.Add(CreateIfIsNewStatement(internalListIndexOfInvocation, false));
+            indexOfMethod.Statements.Add(ifIsNewStatement);
             indexOfMethod.Statements.Add(indexVariable);
             indexOfMethod.Statements.Add(enumeratorVariable);
             indexOfMethod.Statements.Add(findIndexInCollectionStatement);
@@ -1184,7 +1189,7 @@ namespace InfoPathHelpers.CodeGeneration
 
             CodeMethodInvokeExpression internalListIndexOfInvocation = new CodeMethodInvokeExpression(InternalListFieldReference, "IndexOf", ItemArgumentReference);
 
-            indexOfMethod.Statements.Add(CreateIfIsNewStatement(internalListIndexOfInvocation, false));
+            indexOfMethod.Statements.Add(CreateIfIsNewStatement(new CodeBinaryOperatorExpression(internalListIndexOfInvocation, CodeBinaryOperatorType.Add, new CodePrimitiveExpression(1)), false));
             indexOfMethod.Statements.Add(returnIndexReference);
 
             return indexOfMethod;

@@ -111,7 +111,7 @@ namespace InfoPathHelpers.InfoPath
             string fieldValue = eventArgs.Site.Value; 
      
             bool empty = string.IsNullOrEmpty(fieldValue); 
-            bool emailValid = !empty && Regex.IsMatch(fieldValue, @"([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)"); 
+            bool emailValid = !empty && Regex.IsMatch(fieldValue, @"^([a-zA-Z0-9_\-\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$"); 
      
             if (!empty && !emailValid) 
             { 
