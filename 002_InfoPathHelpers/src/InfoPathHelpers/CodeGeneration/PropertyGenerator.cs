@@ -245,7 +245,7 @@ namespace InfoPathHelpers.CodeGeneration
                             targetClass.Members.Add(containerField);
                             targetClass.Members.Add(containerProperty);
 
-                            var chilrenNodes = _NodeInfo.FindAll(x => x.ParentName == Node.Name);
+                            var childrenNodes = _NodeInfo.FindAll(x => x.ParentName == Node.Name);
 
                             ChildTypeOptions childOptions = childTypeOptions | ChildTypeOptions.ParentIsGroup;
                             if (Node.IsRepeating)
@@ -259,7 +259,7 @@ namespace InfoPathHelpers.CodeGeneration
 
                             if ((_PropertyGenerationOptions & PropertyGenerationOptions.RootOnly) != PropertyGenerationOptions.RootOnly)
                             {
-                                ProcessNodeGroup(chilrenNodes, containerClass, staticConstructor, defaultXmlAdd, childOptions);
+                                ProcessNodeGroup(childrenNodes, containerClass, staticConstructor, defaultXmlAdd, childOptions);
                             }
 
                             _PropertiesNamespace.Types.Add(containerClass);
@@ -701,14 +701,12 @@ namespace InfoPathHelpers.CodeGeneration
 
         private static CodeMethodInvokeExpression CreateInvokeNavigatorExpression(CodeExpression xPathExpression)
         {
-            CodeMethodInvokeExpression childXPathNavigator = new CodeMethodInvokeExpression(NodeOperationsReference, "GetNavigator", FormContextFieldReference, xPathExpression);
-            return childXPathNavigator;
+            return new CodeMethodInvokeExpression(NodeOperationsReference, "GetNavigator", FormContextFieldReference, xPathExpression);
         }
 
         private static CodeMethodInvokeExpression CreateInvokeStringFormatExpression(CodeExpression indexExpression)
         {
-            CodeMethodInvokeExpression stringFormat = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodeExpression[] { new CodePrimitiveExpression("{0}[{1}]"), XPathFieldReference, indexExpression });
-            return stringFormat;
+            return new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodeExpression[] { new CodePrimitiveExpression("{0}[{1}]"), XPathFieldReference, indexExpression });
         }
 
         private static CodeConditionStatement CreateIfIsNewStatement(CodeExpression expression, bool isVoidReturn)
@@ -733,12 +731,10 @@ namespace InfoPathHelpers.CodeGeneration
         {
             CodeBinaryOperatorExpression isNewExpression = new CodeBinaryOperatorExpression(new CodeFieldReferenceExpression(null, "_IsNew"), CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(true));
             
-            CodeConditionStatement ifIsNewStatement = new CodeConditionStatement(isNewExpression)
+            return new CodeConditionStatement(isNewExpression)
             {
                 TrueStatements = { statement, new CodeMethodReturnStatement() }
             };
-
-            return ifIsNewStatement;
         }
 
         private static CodeTypeDeclaration CreateNodeInfoMatchClass()
@@ -748,14 +744,14 @@ namespace InfoPathHelpers.CodeGeneration
 
             CodeMemberField searchTermField = new CodeMemberField(StringTypeReference, "_SearchTerm");
             CodeFieldReferenceExpression searchTermFieldReference = new CodeFieldReferenceExpression(null, searchTermField.Name);
-            CodeConstructor constuctor = new CodeConstructor();
-            constuctor.Attributes = MemberAttributes.Public | MemberAttributes.Final;
+            CodeConstructor constructor = new CodeConstructor();
+            constructor.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             CodeParameterDeclarationExpression searchTermParameter = new CodeParameterDeclarationExpression(StringTypeReference, "searchTerm");
             CodeArgumentReferenceExpression searchTermArgumentReference = new CodeArgumentReferenceExpression(searchTermParameter.Name);
             CodeAssignStatement searchTermAssignmentExpression = new CodeAssignStatement(searchTermFieldReference, searchTermArgumentReference);
 
-            constuctor.Parameters.Add(searchTermParameter);
-            constuctor.Statements.Add(searchTermAssignmentExpression);
+            constructor.Parameters.Add(searchTermParameter);
+            constructor.Statements.Add(searchTermAssignmentExpression);
 
             CodeMemberMethod nameMatchMethod = new CodeMemberMethod();
             nameMatchMethod.Name = "NodeInfoMatchName";
@@ -788,28 +784,28 @@ namespace InfoPathHelpers.CodeGeneration
 
             CodeMethodReferenceExpression xpathMatchMethodRef = new CodeMethodReferenceExpression(null, xpathMatchMethod.Name);
 
-            CodeMemberProperty xpathMatchProperty = new CodeMemberProperty();
-            xpathMatchProperty.Name = "MatchName";
-            xpathMatchProperty.Attributes = MemberAttributes.Public | MemberAttributes.Final;
-            xpathMatchProperty.Type = new CodeTypeReference(typeof(Predicate<NodeInfo>).Name, NodeInfoTypeReference);
-            xpathMatchProperty.HasGet = true;
-            xpathMatchProperty.HasSet = false;
-            xpathMatchProperty.GetStatements.Add(new CodeMethodReturnStatement(nameMatchMethodRef));
-
             CodeMemberProperty nameMatchProperty = new CodeMemberProperty();
-            nameMatchProperty.Name = "MatchXPath";
+            nameMatchProperty.Name = "MatchName";
             nameMatchProperty.Attributes = MemberAttributes.Public | MemberAttributes.Final;
             nameMatchProperty.Type = new CodeTypeReference(typeof(Predicate<NodeInfo>).Name, NodeInfoTypeReference);
             nameMatchProperty.HasGet = true;
             nameMatchProperty.HasSet = false;
-            nameMatchProperty.GetStatements.Add(new CodeMethodReturnStatement(xpathMatchMethodRef));
+            nameMatchProperty.GetStatements.Add(new CodeMethodReturnStatement(nameMatchMethodRef));
+
+            CodeMemberProperty xpathMatchProperty = new CodeMemberProperty();
+            xpathMatchProperty.Name = "MatchXPath";
+            xpathMatchProperty.Attributes = MemberAttributes.Public | MemberAttributes.Final;
+            xpathMatchProperty.Type = new CodeTypeReference(typeof(Predicate<NodeInfo>).Name, NodeInfoTypeReference);
+            xpathMatchProperty.HasGet = true;
+            xpathMatchProperty.HasSet = false;
+            xpathMatchProperty.GetStatements.Add(new CodeMethodReturnStatement(xpathMatchMethodRef));
 
             finderClass.Members.Add(searchTermField);
-            finderClass.Members.Add(constuctor);
+            finderClass.Members.Add(constructor);
             finderClass.Members.Add(nameMatchMethod);
             finderClass.Members.Add(xpathMatchMethod);
-            finderClass.Members.Add(xpathMatchProperty);
             finderClass.Members.Add(nameMatchProperty);
+            finderClass.Members.Add(xpathMatchProperty);
 
             return finderClass;
         }
@@ -951,8 +947,8 @@ namespace InfoPathHelpers.CodeGeneration
             outOfRangeMethod.Parameters.Add(IndexParameterDeclaration);
 
             CodeBinaryOperatorExpression indexGreaterThanCountCheck = new CodeBinaryOperatorExpression(IndexArgumentReference, CodeBinaryOperatorType.GreaterThan, CountPropertyReference);
-            CodeBinaryOperatorExpression indexLessThanCountCheck = new CodeBinaryOperatorExpression(IndexArgumentReference, CodeBinaryOperatorType.LessThan, new CodePrimitiveExpression(1));
-            CodeBinaryOperatorExpression indexIsOutOfBounds = new CodeBinaryOperatorExpression(indexGreaterThanCountCheck, CodeBinaryOperatorType.BooleanOr, indexLessThanCountCheck);
+            CodeBinaryOperatorExpression indexLessThanOneCheck = new CodeBinaryOperatorExpression(IndexArgumentReference, CodeBinaryOperatorType.LessThan, new CodePrimitiveExpression(1));
+            CodeBinaryOperatorExpression indexIsOutOfBounds = new CodeBinaryOperatorExpression(indexGreaterThanCountCheck, CodeBinaryOperatorType.BooleanOr, indexLessThanOneCheck);
 
             CodeThrowExceptionStatement throwException = new CodeThrowExceptionStatement(new CodeObjectCreateExpression(new CodeTypeReference(typeof(ArgumentOutOfRangeException))) { Parameters = { new CodePrimitiveExpression("Index must be within the bounds of the List.") } });
             CodeConditionStatement throwConditional = new CodeConditionStatement(indexIsOutOfBounds);
@@ -1026,8 +1022,8 @@ namespace InfoPathHelpers.CodeGeneration
             indexerProperty.GetStatements.Add(returnValue);
 
             // Normal set
-            CodeMethodInvokeExpression stringFormat = CreateInvokeNavigatorExpression(CreateInvokeStringFormatExpression(IndexArgumentReference));
-            CodeVariableDeclarationStatement childPathDeclaration = new CodeVariableDeclarationStatement(XPathNavigatorTypeReference, "Element", stringFormat);
+            CodeMethodInvokeExpression elementNavigator = CreateInvokeNavigatorExpression(CreateInvokeStringFormatExpression(IndexArgumentReference));
+            CodeVariableDeclarationStatement childPathDeclaration = new CodeVariableDeclarationStatement(XPathNavigatorTypeReference, "Element", elementNavigator);
             CodeVariableReferenceExpression childPathReference = new CodeVariableReferenceExpression(childPathDeclaration.Name);
 
             CodeMethodInvokeExpression setValue = new CodeMethodInvokeExpression(NodeOperationsReference, "SetValue", childPathReference, new CodePropertySetValueReferenceExpression(), new CodeFieldReferenceExpression(null, "_IsNillable"));
@@ -1554,8 +1550,8 @@ namespace InfoPathHelpers.CodeGeneration
             CodeVariableReferenceExpression xpathExpressionRef = new CodeVariableReferenceExpression(xpathExpression.Name);
 
             CodeMethodInvokeExpression evaluatedPrecedingSiblingXPath = new CodeMethodInvokeExpression(nodeVariableRef, "Evaluate", xpathExpressionRef, nodeVariableRef);
-            CodeCastExpression castDoubleToInt = new CodeCastExpression(typeof(double), evaluatedPrecedingSiblingXPath);
-            CodeCastExpression castIntFromDouble = new CodeCastExpression(typeof(int), castDoubleToInt);
+            CodeCastExpression castToDouble = new CodeCastExpression(typeof(double), evaluatedPrecedingSiblingXPath);
+            CodeCastExpression castIntFromDouble = new CodeCastExpression(typeof(int), castToDouble);
             CodeVariableDeclarationStatement positionVariable = new CodeVariableDeclarationStatement(IntegerTypeReference, "Position", castIntFromDouble);
             CodeVariableReferenceExpression positionReference = new CodeVariableReferenceExpression(positionVariable.Name);
 
@@ -1586,8 +1582,8 @@ namespace InfoPathHelpers.CodeGeneration
             CodeArgumentReferenceExpression xpathFilterArgRef = new CodeArgumentReferenceExpression(xpathFilter.Name);
             findMethod.Parameters.Add(xpathFilter);
 
-            CodeMethodInvokeExpression removeLasthandExpression = new CodeMethodInvokeExpression(null, "RemoveLastIndexFromXPath", XPathFieldReference);
-            CodeMethodInvokeExpression adjustedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]"), removeLasthandExpression, xpathFilterArgRef);
+            CodeMethodInvokeExpression removeLastIndexExpression = new CodeMethodInvokeExpression(null, "RemoveLastIndexFromXPath", XPathFieldReference);
+            CodeMethodInvokeExpression adjustedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]"), removeLastIndexExpression, xpathFilterArgRef);
             CodeVariableDeclarationStatement xpathVariable = new CodeVariableDeclarationStatement(StringTypeReference, "XPath", adjustedXPath);
             CodeVariableReferenceExpression xpathVariableRef = new CodeVariableReferenceExpression(xpathVariable.Name);
 
@@ -1655,8 +1651,8 @@ namespace InfoPathHelpers.CodeGeneration
             CodeArgumentReferenceExpression xPathFilterArgRef = new CodeArgumentReferenceExpression(xpathFilter.Name);
             findAllMethod.Parameters.Add(xpathFilter);
 
-            CodeMethodInvokeExpression removeLasthandExpression = new CodeMethodInvokeExpression(null, "RemoveLastIndexFromXPath", XPathFieldReference);
-            CodeMethodInvokeExpression adjustedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]"), removeLasthandExpression, xPathFilterArgRef);
+            CodeMethodInvokeExpression removeLastIndexExpression = new CodeMethodInvokeExpression(null, "RemoveLastIndexFromXPath", XPathFieldReference);
+            CodeMethodInvokeExpression adjustedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]"), removeLastIndexExpression, xPathFilterArgRef);
             CodeVariableDeclarationStatement xpathVariable = new CodeVariableDeclarationStatement(StringTypeReference, "XPath", adjustedXPath);
             CodeVariableReferenceExpression xpathVariableRef = new CodeVariableReferenceExpression(xpathVariable.Name);
 
@@ -1709,10 +1705,10 @@ namespace InfoPathHelpers.CodeGeneration
             CodePropertyReferenceExpression enumeratorCurrent = new CodePropertyReferenceExpression(enumeratorVariableRef, "Current");
             CodeDelegateInvokeExpression invokeMatch = new CodeDelegateInvokeExpression(MatchArgumentReference, enumeratorCurrent);
             CodeBinaryOperatorExpression invokeMatchResultCheck = new CodeBinaryOperatorExpression(invokeMatch, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(true));
-            CodeMethodInvokeExpression addRsultToResults = new CodeMethodInvokeExpression(resultListVariableRef, "Add", enumeratorCurrent);
+            CodeMethodInvokeExpression addResultToResults = new CodeMethodInvokeExpression(resultListVariableRef, "Add", enumeratorCurrent);
 
             CodeConditionStatement invokeMatchResultCondition = new CodeConditionStatement(invokeMatchResultCheck);
-            invokeMatchResultCondition.TrueStatements.Add(addRsultToResults);
+            invokeMatchResultCondition.TrueStatements.Add(addResultToResults);
 
             CodeIterationStatement findEnumeratorIndex = new CodeIterationStatement(new CodeSnippetStatement(), moveNextMethod, new CodeSnippetStatement(), new CodeStatement[] { invokeMatchResultCondition });
 
@@ -1850,14 +1846,14 @@ namespace InfoPathHelpers.CodeGeneration
             CodeBinaryOperatorExpression iLoopCheckExpression = new CodeBinaryOperatorExpression(iLoopVariableReference, CodeBinaryOperatorType.LessThan, typePropertiesLength);
             CodeAssignStatement iLoopIncrement = new CodeAssignStatement(iLoopVariableReference, new CodeBinaryOperatorExpression(iLoopVariableReference, CodeBinaryOperatorType.Add, new CodePrimitiveExpression(1)));
             
-            CodeVariableDeclarationStatement fieldInfoVariable = new CodeVariableDeclarationStatement(new CodeTypeReference(typeof(PropertyInfo).Name), "Property", new CodeIndexerExpression(typePropertiesRef, iLoopVariableReference));
-            CodeVariableReferenceExpression fieldInfoVariableRef = new CodeVariableReferenceExpression(fieldInfoVariable.Name);
-            CodePropertyReferenceExpression fieldInfoName = new CodePropertyReferenceExpression(fieldInfoVariableRef, "Name");
-            CodeBinaryOperatorExpression fieldInfoConcat = new CodeBinaryOperatorExpression(new CodePrimitiveExpression("_"), CodeBinaryOperatorType.Add, fieldInfoName);
+            CodeVariableDeclarationStatement propertyInfoVariable = new CodeVariableDeclarationStatement(new CodeTypeReference(typeof(PropertyInfo).Name), "Property", new CodeIndexerExpression(typePropertiesRef, iLoopVariableReference));
+            CodeVariableReferenceExpression propertyInfoVariableRef = new CodeVariableReferenceExpression(propertyInfoVariable.Name);
+            CodePropertyReferenceExpression propertyInfoName = new CodePropertyReferenceExpression(propertyInfoVariableRef, "Name");
+            CodeBinaryOperatorExpression fieldNameConcat = new CodeBinaryOperatorExpression(new CodePrimitiveExpression("_"), CodeBinaryOperatorType.Add, propertyInfoName);
 
             CodeTypeReferenceExpression bindingFlagsType = new CodeTypeReferenceExpression(typeof(BindingFlags).Name);
             CodeBinaryOperatorExpression bfInstanceOrNonPublic = new CodeBinaryOperatorExpression(new CodePropertyReferenceExpression(bindingFlagsType, "Instance"), CodeBinaryOperatorType.BitwiseOr, new CodePropertyReferenceExpression(bindingFlagsType, "NonPublic"));
-            CodeMethodInvokeExpression getField = new CodeMethodInvokeExpression(typeVariableRef, "GetField", fieldInfoConcat, bfInstanceOrNonPublic);
+            CodeMethodInvokeExpression getField = new CodeMethodInvokeExpression(typeVariableRef, "GetField", fieldNameConcat, bfInstanceOrNonPublic);
             CodeTypeReference fieldInfoTypeReference = new CodeTypeReference(typeof(FieldInfo).Name);
             CodeVariableDeclarationStatement fieldVariable = new CodeVariableDeclarationStatement(fieldInfoTypeReference, "Field", getField);
             CodeVariableReferenceExpression fieldVariableRef = new CodeVariableReferenceExpression(fieldVariable.Name);
@@ -1866,7 +1862,7 @@ namespace InfoPathHelpers.CodeGeneration
             CodeVariableDeclarationStatement fieldValueVariable = new CodeVariableDeclarationStatement(new CodeTypeReference(typeof(object)), "FieldValue", getValue);
             CodeVariableReferenceExpression fieldValueVariableRef = new CodeVariableReferenceExpression(fieldValueVariable.Name);
 
-            CodeMethodInvokeExpression fieldXPathFormat = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("_{0}XPath"), fieldInfoName);
+            CodeMethodInvokeExpression fieldXPathFormat = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("_{0}XPath"), propertyInfoName);
             CodeVariableDeclarationStatement fieldXPathName = new CodeVariableDeclarationStatement(StringTypeReference, "FieldName", fieldXPathFormat);
             CodeVariableReferenceExpression fieldXPathNameRef = new CodeVariableReferenceExpression(fieldXPathName.Name);
 
@@ -1877,11 +1873,11 @@ namespace InfoPathHelpers.CodeGeneration
 
             CodeMethodInvokeExpression getXPathValue = new CodeMethodInvokeExpression(xpathFieldVariableRef, "GetValue", new CodeThisReferenceExpression());
             CodeMethodInvokeExpression xpathValueToString = new CodeMethodInvokeExpression(getXPathValue, "ToString");
-            CodeVariableDeclarationStatement xpathVariableRef = new CodeVariableDeclarationStatement(StringTypeReference, "GroupXPath", xpathValueToString);
-            CodeVariableReferenceExpression xpathVariable = new CodeVariableReferenceExpression(xpathVariableRef.Name);
+            CodeVariableDeclarationStatement xpathVariable = new CodeVariableDeclarationStatement(StringTypeReference, "GroupXPath", xpathValueToString);
+            CodeVariableReferenceExpression xpathVariableRef = new CodeVariableReferenceExpression(xpathVariable.Name);
 
             CodeCastExpression containerBaseCast = new CodeCastExpression(new CodeTypeReference("ContainerBase"), fieldValueVariableRef);
-            CodeMethodInvokeExpression formatedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]{2}"), XPathFieldReference, IndexFieldReference, xpathVariable);
+            CodeMethodInvokeExpression formatedXPath = new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(StringTypeReference), "Format", new CodePrimitiveExpression("{0}[{1}]{2}"), XPathFieldReference, IndexFieldReference, xpathVariableRef);
             CodeMethodInvokeExpression setValues = new CodeMethodInvokeExpression(containerBaseCast, "SetValues", FormContextFieldReference, formatedXPath);
             
             CodePropertyReferenceExpression fieldTypeProperty = new CodePropertyReferenceExpression(fieldVariableRef, "FieldType");
@@ -1892,16 +1888,16 @@ namespace InfoPathHelpers.CodeGeneration
             CodeConditionStatement isContainerBase = new CodeConditionStatement(isContainerBaseCheck);
             isContainerBase.TrueStatements.Add(fieldXPathName);
             isContainerBase.TrueStatements.Add(xpathFieldVariable);
-            isContainerBase.TrueStatements.Add(xpathVariableRef);
+            isContainerBase.TrueStatements.Add(xpathVariable);
             isContainerBase.TrueStatements.Add(setValues);
 
-            CodePropertyReferenceExpression canWriteProperty = new CodePropertyReferenceExpression(fieldInfoVariableRef, "CanWrite");
+            CodePropertyReferenceExpression canWriteProperty = new CodePropertyReferenceExpression(propertyInfoVariableRef, "CanWrite");
             CodeBinaryOperatorExpression canWriteCheck = new CodeBinaryOperatorExpression(canWriteProperty, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(true));
             CodeMethodInvokeExpression setValueInvoke = new CodeMethodInvokeExpression(new CodeIndexerExpression(typePropertiesRef, iLoopVariableReference), "SetValue", new CodeThisReferenceExpression(), fieldValueVariableRef, new CodePrimitiveExpression(null));
             CodeConditionStatement canWriteCondition = new CodeConditionStatement(canWriteCheck, new CodeExpressionStatement(setValueInvoke));
 
             CodeIterationStatement recursiveFormAssignmentStatement = new CodeIterationStatement(iLoopVariable, iLoopCheckExpression, iLoopIncrement);
-            recursiveFormAssignmentStatement.Statements.Add(fieldInfoVariable);
+            recursiveFormAssignmentStatement.Statements.Add(propertyInfoVariable);
             recursiveFormAssignmentStatement.Statements.Add(fieldVariable);
             recursiveFormAssignmentStatement.Statements.Add(fieldValueVariable);
             
@@ -2066,10 +2062,10 @@ namespace InfoPathHelpers.CodeGeneration
             CodeBinaryOperatorExpression isFieldForContextNull = new CodeBinaryOperatorExpression(fieldForContext, CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression(null));
             CodeMethodReturnStatement returnValue = new CodeMethodReturnStatement(fieldForContext);
             CodeAssignStatement initializeContext = new CodeAssignStatement(fieldForContext, new CodeObjectCreateExpression(new CodeTypeReference(typeof(FormContext).Name), new CodeThisReferenceExpression()));
-            CodeConditionStatement intializeContextCondition = new CodeConditionStatement(isFieldForContextNull);
-            intializeContextCondition.TrueStatements.Add(initializeContext);
+            CodeConditionStatement initializeContextCondition = new CodeConditionStatement(isFieldForContextNull);
+            initializeContextCondition.TrueStatements.Add(initializeContext);
 
-            contextProperty.GetStatements.Add(intializeContextCondition);
+            contextProperty.GetStatements.Add(initializeContextCondition);
             contextProperty.GetStatements.Add(returnValue);
 
             return contextProperty;
