@@ -23,7 +23,7 @@ namespace InfoPathHelpers
 
         internal string Namespace
         {
-            get { return ((object)_Form).GetType().Namespace; }
+            get { return _Form.GetType().Namespace; }
         }
 
         public HtmlTaskPane CustomTaskPane

@@ -190,7 +190,7 @@ namespace InfoPathHelpers
 
         public static void SetValue<T>(XPathNavigator node, T value, bool isNillable)
         {
-            var box = value as object;
+            object box = value;
             var t = typeof(T);
             if (value == null || string.IsNullOrEmpty(value.ToString()))
             {

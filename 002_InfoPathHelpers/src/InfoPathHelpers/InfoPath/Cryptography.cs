@@ -137,16 +137,12 @@ namespace InfoPathHelpers.InfoPath
         {
             RijndaelManaged rijndael = new RijndaelManaged();
 
-            string pass = key;
-
             Rfc2898DeriveBytes rfc;
             MemoryStream memoryStream;
             byte[] toEncryptBytes;
             CryptoStream cryptoStream;
 
-            byte[] salt = Salt;
-
-            rfc = new Rfc2898DeriveBytes(pass, salt);
+            rfc = new Rfc2898DeriveBytes(key, Salt);
             rijndael.Key = rfc.GetBytes(rijndael.KeySize / 8);
             rijndael.IV = rfc.GetBytes(rijndael.BlockSize / 8);
 
