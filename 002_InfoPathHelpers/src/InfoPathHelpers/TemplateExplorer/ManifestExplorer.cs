@@ -340,11 +340,11 @@ namespace InfoPathHelpers.TemplateExplorer
 
 		public List<RoleDefinition> GetRoles()
 		{
-			var ret = new List<RoleDefinition>();
+			var list = new List<RoleDefinition>();
 			XPathNavigator root = this._Navigator.SelectSingleNode("//xsf:roles", this._NamespaceManager);
 			if (root == null)
 			{
-				return ret;
+				return list;
 			}
 			string defaultRole = root.GetAttribute("default", string.Empty);
 			string initiator = root.GetAttribute("initiator", string.Empty);
@@ -352,31 +352,31 @@ namespace InfoPathHelpers.TemplateExplorer
 			XPathNodeIterator roles = root.Select("xsf:role", this._NamespaceManager);
 			foreach (XPathNavigator role in roles)
 			{
-				var roleD = new RoleDefinition();
-				roleD.Name = role.GetAttribute("name", string.Empty);	
-				roleD.IsDefault = (roleD.Name == defaultRole);
-				roleD.IsInitiator = (roleD.Name == initiator);
-				XPathNodeIterator members = root.Select("xsf:membership/*[@memberOf = " + ToXPathLiteral(roleD.Name) + "]", this._NamespaceManager);
+				var definition = new RoleDefinition();
+				definition.Name = role.GetAttribute("name", string.Empty);	
+				definition.IsDefault = (definition.Name == defaultRole);
+				definition.IsInitiator = (definition.Name == initiator);
+				XPathNodeIterator members = root.Select("xsf:membership/*[@memberOf = " + ToXPathLiteral(definition.Name) + "]", this._NamespaceManager);
 				foreach (XPathNavigator member in members)
 				{
 					switch (member.LocalName)
 					{
 						case "getUserNameFromData" :
-							roleD.Members.Add(
+							definition.Members.Add(
 								new RoleFormDataDefinition()
 								{
 									Select = member.GetAttribute("select", string.Empty)
 								});
 							break;
 						case "userName":
-							roleD.Members.Add(
+							definition.Members.Add(
 								new RoleUserNameDefinition()
 								{
 									Name = member.GetAttribute("name", string.Empty)
 								});
 							break;
 						case "group":
-							roleD.Members.Add(
+							definition.Members.Add(
 								new RoleGroupDefinition()
 								{
 									Name = member.GetAttribute("name", string.Empty)
@@ -384,10 +384,10 @@ namespace InfoPathHelpers.TemplateExplorer
 							break;
 					}
 				}
-				ret.Add(roleD);
+				list.Add(definition);
 			}
 
-			return ret;
+			return list;
 		}
 	}
 }
