@@ -8,7 +8,7 @@ namespace InfoPathHelpers
     {
         public static void SetAttribute(XPathNavigator node, string localName, string value)
         {
-            SetAttribute(node, node.Prefix, localName, node.NamespaceURI, value);
+            SetAttribute(node, node.Prefix, localName, node.Prefix.Length == 0 ? string.Empty : node.NamespaceURI, value);
         }
 
         public static void SetAttribute(XPathNavigator node, string prefix, string localName, string namespaceURI, string value)
@@ -21,7 +21,7 @@ namespace InfoPathHelpers
             XmlNamespaceManager ns = new XmlNamespaceManager(node.NameTable);
             ns.AddNamespace(prefix, namespaceURI);
 
-            if (node.SelectSingleNode("@" + prefix + ":" + localName, ns) == null)
+            if (node.SelectSingleNode("@" + (string.IsNullOrEmpty(prefix) ? string.Empty : prefix + ":") + localName, ns) == null)
             {
                 node.CreateAttribute(prefix, localName, namespaceURI, value);
             }
@@ -33,7 +33,7 @@ namespace InfoPathHelpers
 
         public static void RemoveAttribute(XPathNavigator node, string localName)
         {
-            RemoveAttribute(node, localName, node.NamespaceURI);
+            RemoveAttribute(node, localName, node.Prefix.Length == 0 ? string.Empty : node.NamespaceURI);
         }
 
         public static void RemoveAttribute(XPathNavigator node, string localName, string namespaceURI)
@@ -54,7 +54,7 @@ namespace InfoPathHelpers
             if (oldAttributeName == newAttributeName)
                 return;
 
-            string val = node.GetAttribute(oldAttributeName, node.NamespaceURI);
+            string val = node.GetAttribute(oldAttributeName, node.Prefix.Length == 0 ? string.Empty : node.NamespaceURI);
             RemoveAttribute(node, oldAttributeName);
             SetAttribute(node, newAttributeName, (keepValue) ? val : string.Empty);
         }

@@ -21,7 +21,7 @@ namespace InfoPathHelpers.InfoPath
         /// <seealso cref="SetAttribute(XPathNavigator,string,string,string,string)"/>
         public static void SetAttribute(XPathNavigator node, string localName, string value)
         {
-            SetAttribute(node, node.Prefix, localName, node.NamespaceURI, value);
+            SetAttribute(node, node.Prefix, localName, node.Prefix.Length == 0 ? String.Empty : node.NamespaceURI, value);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace InfoPathHelpers.InfoPath
             System.Xml.XmlNamespaceManager xnm = new System.Xml.XmlNamespaceManager(node.NameTable);
             xnm.AddNamespace(prefix, namespaceURI);
 
-            if (node.SelectSingleNode("@" + prefix + ":" + localName, xnm) == null)
+            if (node.SelectSingleNode("@" + (String.IsNullOrEmpty(prefix) ? String.Empty : prefix + ":") + localName, xnm) == null)
                 node.CreateAttribute(prefix, localName, namespaceURI, value);
 
             node.MoveToAttribute(localName, namespaceURI);
@@ -56,7 +56,7 @@ namespace InfoPathHelpers.InfoPath
         /// <param name="localName"></param>
         public static void RemoveAttribute(XPathNavigator node, string localName)
         {
-            RemoveAttribute(node, localName, node.NamespaceURI);
+            RemoveAttribute(node, localName, node.Prefix.Length == 0 ? String.Empty : node.NamespaceURI);
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace InfoPathHelpers.InfoPath
             if (oldAttributeName == newAttributeName)
                 return;
 
-            string oldValue = node.GetAttribute(oldAttributeName, node.NamespaceURI);
+            string oldValue = node.GetAttribute(oldAttributeName, node.Prefix.Length == 0 ? String.Empty : node.NamespaceURI);
 
             RemoveAttribute(node, oldAttributeName);
             SetAttribute(node, newAttributeName, (keepValue ? oldValue : String.Empty));
