@@ -61,7 +61,9 @@ namespace InfoPathHelpers
                     string fileName = Encoding.Unicode.GetString(fileNameBytes, 0, fileNameByteCount - 2);
                     string extension = Path.GetExtension(fileName);
                     byte[] buffer = binaryReader.ReadBytes(dataLength);
-                    FileInfo fileInfo = new FileInfo(Path.GetTempFileName().Replace(".tmp", extension));
+                    string tempFileName = Path.GetTempFileName();
+                    File.Delete(tempFileName);
+                    FileInfo fileInfo = new FileInfo(tempFileName.Replace(".tmp", extension));
                     using (FileStream fileStream = fileInfo.Open(FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
