@@ -218,7 +218,7 @@ namespace InfoPathHelpers
 
             if (t.IsEnum)
             {
-                node.SetValue(((int)box).ToString());
+                node.SetValue(((Enum)box).ToString("D"));
             }
             else
             {
