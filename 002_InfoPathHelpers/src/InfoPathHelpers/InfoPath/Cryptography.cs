@@ -553,7 +553,11 @@ namespace InfoPathHelpers.InfoPath
         /// <returns></returns>
         private static System.Xml.Schema.XmlSchemaSet GetSchemaSet(Microsoft.Office.InfoPath.XmlFormHostItem form)
         {
-            System.Xml.Schema.XmlSchema schema = System.Xml.Schema.XmlSchema.Read(form.Template.OpenFileFromPackage("mySchema.xsd"), null);
+            System.Xml.Schema.XmlSchema schema;
+            using (Stream stream = form.Template.OpenFileFromPackage("mySchema.xsd"))
+            {
+                schema = System.Xml.Schema.XmlSchema.Read(stream, null);
+            }
             System.Xml.Schema.XmlSchemaSet schemaSet = new System.Xml.Schema.XmlSchemaSet();
             schemaSet.Add(schema);
             schemaSet.Compile();
